@@ -491,6 +491,8 @@ namespace Torvonix.MessageBus
             try
             {
                 MbMessage message = JsonConvert.DeserializeObject<MbMessage>(envelope.Message);
+                //lock so that a failover that finishes meanwhile cannot drop the message
+                lock (this._lockObject)
                 if (!_isFailingOver)
                 {
                     //Invoke client BroadCast event
