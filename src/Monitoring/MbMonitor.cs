@@ -44,6 +44,10 @@ namespace Torvonix.MessageBus.Monitoring
         internal MbMonitor(Transport transport)
         {
             this.transport = transport;
+            jsonObject.TransportId = transport.Id;
+            jsonObject.Application = transport.Config.ApplicationName;
+            jsonObject.TenantName = transport.Config.TenantName;
+            jsonObject.UserName = transport.Config.UserName;
             OnMbMessageCallback monitoringMessage = new OnMbMessageCallback(OnMonitoringMessage);
             //Subscribe to broadcast messege
             transport.Subscribe(BroadcastSubject, monitoringMessage);

@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Torvonix.MessageBus.Client;
 using Torvonix.MessageBus.Messages;
+using Torvonix.MessageBus.Monitoring;
 using Xunit;
 
 namespace Torvonix.MessageBus.Tests
@@ -136,6 +138,19 @@ namespace Torvonix.MessageBus.Tests
                 Assert.Null(transport.SendRequest("math.nobody", "21", 500));
                 transport.Publish("math.double", "1");
                 Assert.Equal("ReplySubject is null!", Take(errors));
+                transport.Stop();
+            }
+        }
+
+        [Fact]
+        public void AnswersTheMonitorWithItsOwnValues()
+        {
+            using (var stub = new Stub(1))
+            {
+                var transport = Start(Config(stub.Gateways));
+                var reply = JObject.Parse(transport.SendRequest(MbMonitor.BroadcastSubject, "", 10000).Data);
+                Assert.Equal(transport.Id, (string)reply["TransportId"]);
+                Assert.Equal("tests acme alice", $"{reply["Application"]} {reply["TenantName"]} {reply["UserName"]}");
                 transport.Stop();
             }
         }
