@@ -6,7 +6,6 @@
 // "failover PORT" typed on its standard input asks every connection of that gateway to fail over.
 using System.Net.WebSockets;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
