@@ -234,9 +234,12 @@ namespace Torvonix.MessageBus
             {
                 try
                 {
-                    var response = (HttpWebResponse)request.EndGetResponse(ar);
-                    var resultString = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8).ReadToEnd();
-                    gateway = JsonConvert.DeserializeObject<LoadBalancingGateway>(resultString);
+                    using (var response = (HttpWebResponse)request.EndGetResponse(ar))
+                    using (var reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
+                    {
+                        var resultString = reader.ReadToEnd();
+                        gateway = JsonConvert.DeserializeObject<LoadBalancingGateway>(resultString);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -337,7 +340,7 @@ namespace Torvonix.MessageBus
 
             var cookies = new List<KeyValuePair<string, string>>();
             cookies.Add(new KeyValuePair<string, string>("session", sessionBase64));
-            if (this._isFailingOver)
+            if (this._isFailingOver && this._webSocket != null)
             {
                 this._oldWebSocket = this._webSocket;
             }
@@ -423,7 +426,8 @@ namespace Torvonix.MessageBus
             //lock due to pending messages to send if not connected
             lock (this._lockObject)
             {                
-                this.IsConnected = false;
+                //while failing over the old websocket still holds the connection
+                if (!_isFailingOver) this.IsConnected = false;
                 this._webSocket.Dispose();
                 this._webSocket = null;                
             }

@@ -179,9 +179,9 @@ namespace Torvonix.MessageBus.Utils
 
         internal static string ReadSmallStringFromBuffer(ref MemoryStream stream)
         {
-            int length = (sbyte)stream.ReadByte();
+            int length = stream.ReadByte();
 
-            if (length == -1)
+            if (length == -1 || length == byte.MaxValue)
             {
                 return null;
             }

@@ -184,6 +184,26 @@ namespace Torvonix.MessageBus.Tests
         }
 
         [Fact]
+        public void FailsOverPastAGatewayThatIsDown()
+        {
+            using (var stub = new Stub(1))
+            {
+                var config = Config(stub.Gateways);
+                config.GatewaysConfig.Add(new GatewayConfig { InternalAddress = "ws://127.0.0.1:1" });
+                var transport = Start(config);
+                var received = new BlockingCollection<MbMessage>();
+                transport.Subscribe("orders", (subject, m) => received.Add(m));
+                stub.Failover(stub.Gateways[0]);
+                stub.Expect("open gateway=" + stub.Gateways[0], "failover=true");
+                stub.Expect("close gateway=" + stub.Gateways[0]);
+                transport.Publish("orders", "after");
+                Assert.Equal("after", Take(received).Data);
+                Assert.True(transport.IsConnected);
+                transport.Stop();
+            }
+        }
+
+        [Fact]
         public void CannotFailOverWithOneGateway()
         {
             using (var stub = new Stub(1))

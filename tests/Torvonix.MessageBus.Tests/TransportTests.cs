@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Torvonix.MessageBus.Client;
+using Torvonix.MessageBus.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +32,18 @@ namespace Torvonix.MessageBus.Tests
             transport.Subscribe("a.b", callback);
             transport.Subscribe("a.b", callback);
             Assert.Equal(new[] { "Subject a..b is invalid!", "Subject a.b is already subscribed!" }, errors);
+        }
+
+        [Fact]
+        public void ReadsBackTheSmallStringsItWrites()
+        {
+            var stream = new MemoryStream();
+            var text = new string('x', 100);
+            Util.WriteSmallStringToBuffer(text, ref stream);
+            Util.WriteSmallStringToBuffer(null, ref stream);
+            stream.Position = 0;
+            Assert.Equal(text, Util.ReadSmallStringFromBuffer(ref stream));
+            Assert.Null(Util.ReadSmallStringFromBuffer(ref stream));
         }
     }
 }
