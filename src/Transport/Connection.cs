@@ -27,7 +27,7 @@ namespace Torvonix.MessageBus
         private bool _isToContinue = true;
         private List<ClientMessage> _pendingMessagesToSend = new List<ClientMessage>();
         private Dictionary<string, Envelope> _pendingMessagesToReceive = new Dictionary<string, Envelope>();
-        bool ms_isConnected;
+        bool _isConnected;
         private bool _isFailingOver;
         private GatewayConfig[] _gatewayAddresses;
         private int _gatewayAddressesCurrentPosition;
@@ -66,13 +66,13 @@ namespace Torvonix.MessageBus
         {
             get
             {
-                return ms_isConnected;
+                return _isConnected;
             }
             private set
             {
-                if (value != ms_isConnected)
+                if (value != _isConnected)
                 {
-                    ms_isConnected = value;
+                    _isConnected = value;
                     if (value)
                         OnConnect();
                     else
@@ -219,8 +219,7 @@ namespace Torvonix.MessageBus
 
         private LoadBalancingGateway GetLoadBalancingTable()
         {
-            var address = _loadBalancerAddress;            
-            string finalAddress = string.Format("{0}/gateways?date={1}&type=lessconnections", address, DateTime.Now.Ticks);
+            string finalAddress = string.Format("{0}/gateways?date={1}&type=lessconnections", _loadBalancerAddress, DateTime.Now.Ticks);
             if (_isFailingOver)
             {
                 finalAddress = string.Format("{0}&failover={1}", finalAddress, this.Base64Encode(_gatewayCurrentAddress));
@@ -328,24 +327,24 @@ namespace Torvonix.MessageBus
             }
 
             ClientInfo info = new ClientInfo();
-            info.TransportId = ((Transport)(object)this).Id;
+            info.TransportId = ((Transport)this).Id;
             info.Application = Config.ApplicationName;
             info.TenantName = Config.TenantName;
             info.SecurityToken = Config.SecurityToken;
             info.IsFailover = _isFailingOver;
             info.UserName = Config.UserName;
-            info.Subscriptions = ((Transport)(object)this).m_simpleSubscriptions.GetSubscriptions();
+            info.Subscriptions = ((Transport)this).m_simpleSubscriptions.GetSubscriptions();
             var sessionBase64 = this.Base64Encode(JsonConvert.SerializeObject(info));           
-            //list with addresses in cookie, add any address relevant for intranet and extranet 
+            //list with addresses in header, add any address relevant for intranet and extranet 
 
-            var cookies = new List<KeyValuePair<string, string>>();
-            cookies.Add(new KeyValuePair<string, string>("session", sessionBase64));
+            var headers = new List<KeyValuePair<string, string>>();
+            headers.Add(new KeyValuePair<string, string>("session", sessionBase64));
             if (this._isFailingOver && this._webSocket != null)
             {
                 this._oldWebSocket = this._webSocket;
             }
             //create newWebSocket WebSocket
-            this._webSocket = new WebSocket(this._gatewayCurrentAddress, "", null, cookies, "", "",WebSocketVersion.None);
+            this._webSocket = new WebSocket(this._gatewayCurrentAddress, "", null, headers, "", "",WebSocketVersion.None);
             this._webSocket.NoDelay = true;
             //event when communication open 
             this._webSocket.Opened += new EventHandler(Websocket_Opened);
