@@ -34,7 +34,7 @@ namespace Torvonix.MessageBus.Utils
         /// </summary>
         public SubscriptionsList()
         {
-            subscriptionEvent = new EventHandler<MbMessageEventArgs>(m_Listener_MulticastMessageEvent);
+            subscriptionEvent = new EventHandler<MbMessageEventArgs>(Transport_MbMessageEvent);
             Util.GlobalTransport.MbMessageEvent += subscriptionEvent;
         }
 
@@ -52,7 +52,7 @@ namespace Torvonix.MessageBus.Utils
         /// </summary>
         /// <param name="sender">The sender manager</param>
         /// <param name="e">Event arguments, containing a list with matching subscriptions patterns and MB message received</param>
-        private void m_Listener_MulticastMessageEvent(object sender, MbMessageEventArgs e)
+        private void Transport_MbMessageEvent(object sender, MbMessageEventArgs e)
         {
             lockObject.EnterReadLock();
             try
