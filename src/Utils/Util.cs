@@ -96,7 +96,7 @@ namespace Torvonix.MessageBus.Utils
         {
             if (str == null)
             {
-                stream.WriteByte((byte)Convert.ToSByte(-1));
+                stream.WriteByte(byte.MaxValue);
             }
             else
             {
@@ -171,9 +171,9 @@ namespace Torvonix.MessageBus.Utils
             }
             else
             {
-                byte[] array2 = new byte[length];
-                stream.Read(array2, 0, length);
-                return GetStringFromByteArray(array2);
+                byte[] strBuffer = new byte[length];
+                stream.Read(strBuffer, 0, length);
+                return GetStringFromByteArray(strBuffer);
             }
         }
 
@@ -187,9 +187,9 @@ namespace Torvonix.MessageBus.Utils
             }
             else
             {
-                byte[] array2 = new byte[length];
-                stream.Read(array2, 0, length);
-                return GetStringFromByteArray(array2);
+                byte[] strBuffer = new byte[length];
+                stream.Read(strBuffer, 0, length);
+                return GetStringFromByteArray(strBuffer);
             }
         }
 
