@@ -1,7 +1,7 @@
 // Stand-in for the Torvonix MessageBus gateway and its load balancer, servers that can't be had here.
 // One process serves several gateways (WebSocket) and one balancer (HTTP), on 127.0.0.1 only:
 //   dotnet run --project stubs/Gateway -- --gateways 8181,8182 --balancer 8180
-// It speaks the protocol of ../shared/JOBS.md: routes each DataMessage to every connection with a matching
+// It speaks the gateway protocol: routes each DataMessage to every connection with a matching
 // pattern, answers GET .../api/gateways with the gateway that has the fewest connections, and on a line
 // "failover PORT" typed on its standard input asks every connection of that gateway to fail over.
 using System.Net.WebSockets;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Torvonix.MessageBus.Tests
 {
-    // The jobs of ../shared/JOBS.md, each through a Transport connected to the gateway stand-in
+    // The jobs of the library, each through a Transport connected to the gateway stand-in
     public class GatewayTests
     {
         static TransportConfig Config(params int[] gateways)
